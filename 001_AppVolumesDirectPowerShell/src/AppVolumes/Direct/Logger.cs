@@ -207,7 +207,7 @@ namespace AppVolumes.Direct
                 Logger.oLogger.LogInternal<T>(input);
         }
 
-        public static void LogConsole(string strMsg, bool bSuccessLog)
+        public static void LogConsole(string strMsg, bool bSuccessLog = false)
         {
             if (Logger.oLogger != null)
                 Logger.oLogger.LogConsoleInternal(strMsg, bSuccessLog);
