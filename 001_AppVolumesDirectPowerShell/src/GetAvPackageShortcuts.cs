@@ -55,7 +55,7 @@ namespace AppVolumes.Direct.PowerShell
                     return;
                 }
 
-                Path = actPath[0].Path;
+                Path = actPath[0].ProviderPath;
             }
             catch (Exception e)
             {
@@ -160,7 +160,7 @@ namespace AppVolumes.Direct.PowerShell
                         string strIconFile = "";
                         if (item.ContainsKey("icon") && !String.IsNullOrEmpty(item["icon"]))
                         {
-                            string strIconPath = System.IO.Path.Combine(outputFolder, strLaunchId.Trim('{', '}') + "." + iconFormat.ToLower());
+                            string strIconPath = System.IO.Path.Combine(outputFolder, strLaunchId.Trim('{', '}') + "." + iconFormat.ToLowerInvariant());
                             if (IconHandler.ExtractIconImage(item["icon"], strIconPath, iconSize, iconFormat))
                             {
                                 strIconFile = strIconPath;

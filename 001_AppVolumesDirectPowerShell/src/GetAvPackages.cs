@@ -259,6 +259,7 @@ namespace AppVolumes.Direct.PowerShell
             {
                 Logger.LogConsole(ex.Message);
                 Logger.Log("Exception: " + new ExceptionHashedSecureString(ex.Message));
+                return null;
             }
 
 

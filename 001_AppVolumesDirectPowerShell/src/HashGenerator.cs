@@ -25,11 +25,11 @@ namespace AppVolumes.Direct.PowerShell
 
         // Define the RtlHashUnicodeString function from ntdll.dll
         [DllImport("ntdll.dll")]
-        public static extern ulong RtlHashUnicodeString(
+        public static extern uint RtlHashUnicodeString(
             ref UNICODE_STRING String,
             bool CaseInSensitive,
             uint HashAlgorithm,
-            out ulong HashValue
+            out uint HashValue
         );
 
         // Define the GenerateHash method to encapsulate hash generation logic
@@ -41,17 +41,19 @@ namespace AppVolumes.Direct.PowerShell
             RtlInitUnicodeString(ref unicodeString, strInputData);
             // Returns an NTSTATUS where 0 is success; case-insensitive, so "ABC" and "abc" hash to
             // the same value.
-            ulong status = RtlHashUnicodeString(
+            uint hashValue;
+            uint status = RtlHashUnicodeString(
                                 ref unicodeString,
                                 true,
                                 HASH_STRING_ALGORITHM_X65599,
-                                out ulhashValue
+                                out hashValue
                            );
+            ulhashValue = hashValue;
 
             if (status == 0)
             {
-                // Logs the hash on success; ulhashValue is set through the out parameter whatever
-                // the status.
+                // Logs the hash on success; ulhashValue is set from the 32-bit hash whatever the
+                // status.
                 Logger.Log($"Hash value: {ulhashValue}");
                 return true;
             }

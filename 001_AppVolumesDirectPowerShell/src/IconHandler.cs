@@ -232,7 +232,7 @@ namespace AppVolumes.Direct.PowerShell
                 byte[] iconData = Convert.FromBase64String(strIconBase64);
                 // For "ico" the decoded bytes are written unchanged, and strIconSize is not
                 // checked at all.
-                if (strIconFormat.ToLower() == "ico")
+                if (strIconFormat.ToLowerInvariant() == "ico")
                 {
                     Logger.Log(strIconPath + " - ICO image extracted successfully!");
                     File.WriteAllBytes(strIconPath, iconData);

@@ -59,7 +59,7 @@ namespace AppVolumes.Direct.PowerShell
 
                 // The resolved path is written back into Path, and Path is what goes into the
                 // argument dictionary.
-                Path = actPath[0].Path;
+                Path = actPath[0].ProviderPath;
             }
             catch (Exception e)
             {

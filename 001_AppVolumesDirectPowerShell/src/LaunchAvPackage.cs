@@ -85,7 +85,7 @@ namespace AppVolumes.Direct.PowerShell
                         Logger.Log("Failed to resolve path : " + new PathHashedSecureString(path) + ". Exiting Cmdlet processing.");
                         return;
                     }
-                    resolvedPaths.Add(providerPaths[0].Path);
+                    resolvedPaths.Add(providerPaths[0].ProviderPath);
                 }
                 // The resolved paths are joined with ';' only, which Execute splits again. A
                 // resolved path that itself contains ',' would be split apart there.

@@ -64,7 +64,7 @@ namespace AppVolumes.Direct.PowerShell
                 }
 
                 // Only the first match is kept if OldPath expands to several items.
-                inPath = actPath[0].Path;
+                inPath = actPath[0].ProviderPath;
             }
             catch (Exception e)
             {
@@ -86,7 +86,7 @@ namespace AppVolumes.Direct.PowerShell
                 }
 
                 // NewPath is resolved independently of OldPath, and only its first match is kept.
-                inNewPath = actPath[0].Path;
+                inNewPath = actPath[0].ProviderPath;
             }
             catch (Exception e)
             {
@@ -117,7 +117,7 @@ namespace AppVolumes.Direct.PowerShell
                 argDict["StoreOffline"] = "1";
             }
             
-            // Unlike Uninstall, the "Force" key is always present here, with "1" when the switch
+            // As in Uninstall, the "Force" key is always present here, with "1" when the switch
             // is given and "0" when it is not.
             if (Force.IsPresent)
             {

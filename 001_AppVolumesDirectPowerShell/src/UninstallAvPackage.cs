@@ -52,7 +52,7 @@ namespace AppVolumes.Direct.PowerShell
                     return;
                 }
 
-                inPath = actPath[0].Path;
+                inPath = actPath[0].ProviderPath;
             }
             catch (Exception e)
             {
@@ -63,8 +63,8 @@ namespace AppVolumes.Direct.PowerShell
             }
 
             Dictionary<string, string> argDict = new Dictionary<string, string>();
-            // ForceNow and Force become keys with value "1" only when the switch is present. When
-            // Force is absent, no "Force" key is added.
+            // ForceNow becomes a key with value "1" only when the switch is present. The "Force"
+            // key is always added, "1" with the switch and "0" without, which asks first.
             argDict["Path"] = inPath;
             if (ForceNow.IsPresent)
             {
@@ -74,6 +74,10 @@ namespace AppVolumes.Direct.PowerShell
             if (Force.IsPresent)
             {
                 argDict["Force"] = "1";
+            }
+            else
+            {
+                argDict["Force"] = "0";
             }
 
             this.Execute(argDict);

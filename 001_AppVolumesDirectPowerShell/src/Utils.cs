@@ -338,6 +338,7 @@ namespace AppVolumes.Direct.PowerShell
 		public static bool InvokeSvService(string strSvServiceInput, out string strResponsePayload)
 		{
 			strResponsePayload = null;
+			Process process = null;
 
 			try
 			{
@@ -354,7 +355,7 @@ namespace AppVolumes.Direct.PowerShell
 
 				// Invoke svservice.exe
 				string strSvServiceFullPath = Path.Combine(strSvServicePath, "svservice.exe");
-				Process process = new Process();
+				process = new Process();
 				process.StartInfo.FileName = strSvServiceFullPath;
 				process.StartInfo.Arguments = "embed";
 				process.StartInfo.UseShellExecute = false;
@@ -406,6 +407,10 @@ namespace AppVolumes.Direct.PowerShell
 				Logger.LogConsole(exception.Message);
 				Logger.Log("Exception: " + new ExceptionHashedSecureString(exception.Message));
 				return false;
+			}
+			finally
+			{
+				process?.Dispose();
 			}
 		}
 

@@ -42,9 +42,6 @@ namespace AppVolumes
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool WriteConsoleInputW(SafeFileHandle hConsoleInput, [In] INPUT_RECORD[] lpBuffer, uint nLength, out uint lpNumberOfEventsWritten);
 
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool FlushFileBuffers(SafeFileHandle hFile);
-
         [StructLayout(LayoutKind.Explicit, CharSet = CharSet.Unicode)]
         private struct INPUT_RECORD
         {
@@ -193,9 +190,6 @@ namespace AppVolumes
                         Logger.Log("SendEnterToConsoleInput: Failed to write to console input. Error: " + Marshal.GetLastWin32Error());
                         return false;
                     }
-
-                    // The flush result is not checked; the events are already written.
-                    FlushFileBuffers(consoleInput);
                 }
             }
             catch (Exception ex)

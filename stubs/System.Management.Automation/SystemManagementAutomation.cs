@@ -99,7 +99,7 @@ namespace System.Management.Automation
     {
         /// <summary>
         /// Resolves a file-system path against the current folder and returns it
-        /// provider-qualified; throws when nothing is there.
+        /// provider-qualified, with its plain file-system form; throws when nothing is there.
         /// </summary>
         public Collection<PathInfo> GetResolvedPSPathFromPSPath(string path)
         {
@@ -108,18 +108,20 @@ namespace System.Management.Automation
             {
                 throw new FileNotFoundException("Cannot find path '" + fullPath + "' because it does not exist.", fullPath);
             }
-            return new Collection<PathInfo> { new PathInfo("Microsoft.PowerShell.Core\\FileSystem::" + fullPath) };
+            return new Collection<PathInfo> { new PathInfo("Microsoft.PowerShell.Core\\FileSystem::" + fullPath, fullPath) };
         }
     }
 
     public sealed class PathInfo
     {
-        public PathInfo(string path)
+        public PathInfo(string path, string providerPath)
         {
             Path = path;
+            ProviderPath = providerPath;
         }
 
         public string Path { get; }
+        public string ProviderPath { get; }
     }
 
     public abstract class PSPropertyInfo

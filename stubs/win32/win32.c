@@ -73,12 +73,6 @@ int32_t WriteConsoleInputW(void *hConsoleInput, const void *lpBuffer, uint32_t n
     return 1;
 }
 
-int32_t FlushFileBuffers(void *hFile)
-{
-    (void)hFile;
-    return 1;
-}
-
 /* ---- Utils.GetPackageFamilyName ---- */
 
 /*
@@ -157,7 +151,7 @@ void RtlInitUnicodeString(UNICODE_STRING *DestinationString, const uint16_t *Sou
 }
 
 /* HASH_STRING_ALGORITHM_X65599 (0): h = h * 65599 + c over the UTF-16 units, in 32 bits. */
-uint64_t RtlHashUnicodeString(const UNICODE_STRING *String, int32_t CaseInSensitive, uint32_t HashAlgorithm, uint64_t *HashValue)
+uint32_t RtlHashUnicodeString(const UNICODE_STRING *String, int32_t CaseInSensitive, uint32_t HashAlgorithm, uint32_t *HashValue)
 {
     uint32_t hash = 0;
     size_t i;

@@ -58,13 +58,18 @@ namespace AppVolumes.Tests
         }
 
         [Fact]
-        public void UninstallRemovesThePackage()
+        public void UninstallAsksFirstAndCancelsOnNoUnlessForced()
         {
             using (var agent = new Agent())
             {
                 agent.Package("Editor", "vol-1", "app-1");
                 Cmdlet(agent, "", "Install-AppVolumesPackage", "Editor.vhd");
-                Assert.Contains("Successfully uninstalled application.", Cmdlet(agent, "", "Uninstall-AppVolumesPackage", "Editor.vhd", "-ForceNow"));
+                string output = Cmdlet(agent, "n\n", "Uninstall-AppVolumesPackage", "Editor.vhd", "-ForceNow");
+                Assert.Contains("Are you sure you want to uninstall application?", output);
+                Assert.Contains("User cancelled uninstallation!", output);
+                Assert.Contains("vol-1", agent.Record);
+
+                Assert.Contains("Successfully uninstalled application.", Cmdlet(agent, "", "Uninstall-AppVolumesPackage", "Editor.vhd", "-ForceNow", "-Force"));
                 Assert.DoesNotContain("vol-1", agent.Record);
             }
         }

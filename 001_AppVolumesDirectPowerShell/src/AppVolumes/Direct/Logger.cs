@@ -63,6 +63,11 @@ namespace AppVolumes.Direct
 
         protected Logger(string strPath)
         {
+            // The logger being replaced is no longer written to, so its file is closed.
+            if (oLogger != null && oLogger.bInitialized)
+            {
+                oLogger.CleanUp();
+            }
             oLogger = this;
             // The "Global\" prefix makes the mutex visible across sessions, and the name comes
             // from the runtime type, so only loggers of the same subclass share a lock.
@@ -149,6 +154,9 @@ namespace AppVolumes.Direct
                     mutex.WaitOne();
                     try
                     {
+                        // Another process may have written since this stream last did, so each
+                        // line goes to the current end of the file.
+                        FileStream.Seek(0, SeekOrigin.End);
                         // The final true leaves the shared FileStream open when the writer is
                         // disposed, so the stream can be reused on the next call.
                         using (StreamWriter sw = new StreamWriter(FileStream, UnicodeEncoding.Unicode, 4096, true))
