@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-for project in 002_AppVolumes/AppVolumes.csproj stubs/svservice/svservice.csproj stubs/pshost/pshost.csproj; do
+for project in AppVolumes/AppVolumes.csproj stubs/svservice/svservice.csproj stubs/pshost/pshost.csproj; do
   dotnet build -nologo -v q -c Release "$project"
 done
 
@@ -12,9 +12,9 @@ agent=out/agent
 module=$agent/psmodules/AppVolumes.Direct.PowerShell
 rm -rf "$agent"
 mkdir -p "$module"
-cp 002_AppVolumes/bin/Release/net48/{AppVolumes.exe,AppVolumes.exe.config,System.Management.Automation.dll} "$agent"/
+cp AppVolumes/bin/Release/net48/{AppVolumes.exe,AppVolumes.exe.config,System.Management.Automation.dll} "$agent"/
 cp stubs/svservice/bin/Release/net48/svservice.exe stubs/pshost/bin/Release/net48/pshost.exe "$agent"/
-cp 001_AppVolumesDirectPowerShell/bin/Release/net48/AppVolumes.Direct.PowerShell.{dll,dll.config} "$module"/
+cp AppVolumes.Direct.PowerShell/bin/Release/net48/AppVolumes.Direct.PowerShell.{dll,dll.config} "$module"/
 gcc -shared -fPIC -O2 -Wall -o "$agent/libwin32.so" stubs/win32/win32.c
 
 if [ "${1:-}" = test ]; then
