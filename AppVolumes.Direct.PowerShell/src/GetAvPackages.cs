@@ -125,23 +125,23 @@ namespace AppVolumes.Direct.PowerShell
                 }
 
                 // Get Entitlements Disk(s)
-                bool varDisksInitial = (varModeData.ContainsKey("disks") == true && varModeData["disks"].Length > 0)
+                bool varHasDisks = (varModeData.ContainsKey("disks") == true && varModeData["disks"].Length > 0)
                                        || varModeData.ContainsKey("disk") == true;
 
                 // Get Entitlements App(s)
-                bool varAppsInitial = (varModeData.ContainsKey("apps") == true && varModeData["apps"].Length > 0)
+                bool varHasApps = (varModeData.ContainsKey("apps") == true && varModeData["apps"].Length > 0)
                                       || varModeData.ContainsKey("app") == true;
 
                 // Disks and apps must both be present or both absent: none of either means nothing
                 // is entitled and is reported as such, while only one of them is treated as an
                 // incomplete spec.
-                if ((!varDisksInitial && !varAppsInitial))
+                if ((!varHasDisks && !varHasApps))
                 {
                     Logger.LogConsole("No AV Packages are entitled.", true);
                     Logger.Log("No Entitlements.");
                     return null;
                 }
-                else if (varDisksInitial != varAppsInitial)
+                else if (varHasDisks != varHasApps)
                 {
                     Logger.LogConsole("Failed to get AV Packages.");
                     Logger.Log("Entitlements AV Spec is incomplete: " + new AvSpecHashedSecureString(strEntitlementsAvSpec));

@@ -176,8 +176,8 @@ namespace AppVolumes.Direct.PowerShell
                                                                                                 isOfflineStr,
                                                                                                 new Vht_Payload_Metadata(metadataPath))));
 
-            JavaScriptSerializer jSON_Deserializer = new JavaScriptSerializer();
-            string payloadJsonStr = jSON_Deserializer.Serialize(payload);
+            JavaScriptSerializer jsonSerializer = new JavaScriptSerializer();
+            string payloadJsonStr = jsonSerializer.Serialize(payload);
             Logger.Log("json : " + new AvSpecHashedSecureString(payloadJsonStr).ToString());
 
             Logger.Log("Process AV Package : " + new PathHashedSecureString(argPath).ToString());

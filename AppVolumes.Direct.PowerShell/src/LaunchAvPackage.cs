@@ -183,10 +183,10 @@ namespace AppVolumes.Direct.PowerShell
                 var appPublisher = "";
                 var appType = "appvol";
                 var msixFullName = "";
-                dynamic jsonSerializer = Utils.GetPackageDetails(jsonFilePath, ref appstack, ref appId, ref appProductId, ref appPublisher, ref appType, ref msixFullName);
+                dynamic appPackageInfo = Utils.GetPackageDetails(jsonFilePath, ref appstack, ref appId, ref appProductId, ref appPublisher, ref appType, ref msixFullName);
                 
                 // Metadata that cannot be parsed also ends the command for the remaining packages.
-                if (jsonSerializer == null)
+                if (appPackageInfo == null)
                 {
                     Logger.LogConsole("Invalid Json file at : " + jsonFilePath, false);
                     Logger.Log("Invalid Json file at : " + new PathHashedSecureString(jsonFilePath) + ". Exiting Cmdlet processing.");
@@ -201,13 +201,13 @@ namespace AppVolumes.Direct.PowerShell
                     // value.
                     launchId = "{" + launchId.TrimStart('{').TrimEnd('}') + "}";
                     Logger.Log("Launch ID : " + launchId);
-                    if (jsonSerializer?["appstack"]?["applicationBundles"]?["applicationBundle0"]?.ContainsKey("on_demand_data"))
+                    if (appPackageInfo?["appstack"]?["applicationBundles"]?["applicationBundle0"]?.ContainsKey("on_demand_data"))
                     {
-                        dynamic onDemandData = jsonSerializer["appstack"]["applicationBundles"]["applicationBundle0"]["on_demand_data"];
+                        dynamic onDemandData = appPackageInfo["appstack"]["applicationBundles"]["applicationBundle0"]["on_demand_data"];
                         if (onDemandData?.ContainsKey("shortcuts"))
                         {
-                            IEnumerable JsonDynamicObject = onDemandData["shortcuts"];
-                            foreach (dynamic item in JsonDynamicObject)
+                            IEnumerable shortcuts = onDemandData["shortcuts"];
+                            foreach (dynamic item in shortcuts)
                             {
                                 if (item != null 
                                     && item.ContainsKey("launch_id") 

@@ -166,10 +166,10 @@ namespace AppVolumes.Direct.PowerShell
             bool isOffline = argDict.ContainsKey("StoreOffline");
 
             string ForceValue;
-            bool bForcePrompt = true;
+            bool bSkipPrompt = true;
             if (argDict.TryGetValue("Force", out ForceValue) && ForceValue == "0")
             {
-                bForcePrompt = false;
+                bSkipPrompt = false;
             }
 
             string metadataPath = string.Empty;
@@ -181,7 +181,7 @@ namespace AppVolumes.Direct.PowerShell
             }
 
             Collection<ChoiceDescription> yesNoChoices = new Collection<ChoiceDescription>() { new ChoiceDescription("&Yes"), new ChoiceDescription("&No") };
-            if (!bForcePrompt && 1 == Host.UI.PromptForChoice("Confirmation", "Are you sure you want to swap applications?", yesNoChoices, 1))
+            if (!bSkipPrompt && 1 == Host.UI.PromptForChoice("Confirmation", "Are you sure you want to swap applications?", yesNoChoices, 1))
             {
                 Logger.LogConsole("User cancelled swap!", true);
                 Logger.Log("User cancelled swap!");
@@ -287,24 +287,24 @@ namespace AppVolumes.Direct.PowerShell
                                                                                                                         destAppProductId,
                                                                                                                         isOfflineStr,
                                                                                                                         new Vht_Payload_Metadata(newMetadataPath))}));
-            JavaScriptSerializer jSON_Deserializer = new JavaScriptSerializer();
-            string payloadJsonStr = jSON_Deserializer.Serialize(payload);
+            JavaScriptSerializer jsonSerializer = new JavaScriptSerializer();
+            string payloadJsonStr = jsonSerializer.Serialize(payload);
             Logger.Log("json : " + new AvSpecHashedSecureString(payloadJsonStr).ToString());
 
             Logger.Log("Swap AV Package : [" + new PathHashedSecureString(argPath).ToString() + "] With : [" + new PathHashedSecureString(argNewPath).ToString() + "]");
             // This uses the same registry lookup as Uninstall. A value of 1 makes the success
             // message report the swap as done immediately, even when enforceNow is 0.
-            int nHostValue = 0;
-            if (!Utils.GetRegConfigDWord(EnvironVariables.strSvserviceParamsRegPath, EnvironVariables.strAppChangeNotificationRegValueName, out nHostValue))
+            int nAppChangeNotification = 0;
+            if (!Utils.GetRegConfigDWord(EnvironVariables.strSvserviceParamsRegPath, EnvironVariables.strAppChangeNotificationRegValueName, out nAppChangeNotification))
             {
-                nHostValue = EnvironVariables.nAppChangeNotificationDefaultState;
+                nAppChangeNotification = EnvironVariables.nAppChangeNotificationDefaultState;
             }
 
             // Messages appear only when the send returns true. The log names both the removed and
             // the added package.
             if (Utils.SendPayloadToSvservice(payloadJsonStr, "SwapPackageDirect", enforceNow))
             {
-                if (enforceNow == 1 || nHostValue == 1)
+                if (enforceNow == 1 || nAppChangeNotification == 1)
                 {
                     Logger.LogConsole("Successfully updated applications.\n", true);
                     Logger.Log("Successfully uninstalled [" + new PathHashedSecureString(argPath).ToString() + "] application.\nSuccessfully installed [" + new PathHashedSecureString(argNewPath).ToString() + "] application.");

@@ -100,10 +100,10 @@ namespace AppVolumes.Direct.PowerShell
             // Only the presence of the ForceNow key counts; its value is never read.
             bool isForceNow = argDict.ContainsKey("ForceNow");
             string ForceValue;
-            bool bForcePrompt = true;
+            bool bSkipPrompt = true;
             if (argDict.TryGetValue("Force", out ForceValue) && ForceValue == "0")
             {
-                bForcePrompt = false;
+                bSkipPrompt = false;
             }
 
             // The package is validated before any prompt, so an invalid path stops the cmdlet
@@ -115,7 +115,7 @@ namespace AppVolumes.Direct.PowerShell
             }
 
             Collection<ChoiceDescription> yesNoChoices = new Collection<ChoiceDescription>() { new ChoiceDescription("&Yes"), new ChoiceDescription("&No") };
-            if (!bForcePrompt && 1 == Host.UI.PromptForChoice("Confirmation", "Are you sure you want to uninstall application?", yesNoChoices, 1))
+            if (!bSkipPrompt && 1 == Host.UI.PromptForChoice("Confirmation", "Are you sure you want to uninstall application?", yesNoChoices, 1))
             {
                 Logger.LogConsole("User cancelled uninstallation!", true);
                 Logger.Log("User cancelled uninstallation!");
@@ -157,8 +157,8 @@ namespace AppVolumes.Direct.PowerShell
                                                                                                 appId,
                                                                                                 appProductId,
                                                                                                 "yes")));
-            JavaScriptSerializer jSON_Deserializer = new JavaScriptSerializer();
-            string payloadJsonStr = jSON_Deserializer.Serialize(payload);
+            JavaScriptSerializer jsonSerializer = new JavaScriptSerializer();
+            string payloadJsonStr = jsonSerializer.Serialize(payload);
             Logger.Log("json : " + new AvSpecHashedSecureString(payloadJsonStr).ToString());
 
             Logger.Log("Process AV Package : " + new PathHashedSecureString(argPath).ToString());
@@ -174,16 +174,16 @@ namespace AppVolumes.Direct.PowerShell
             // A DWORD is read from the service parameters registry key, and its default is used
             // when the read fails. A value of 1 makes the success message report an immediate
             // removal even when enforceNow is 0.
-            int nHostValue = 0;
-            if (!Utils.GetRegConfigDWord(EnvironVariables.strSvserviceParamsRegPath, EnvironVariables.strAppChangeNotificationRegValueName, out nHostValue))
+            int nAppChangeNotification = 0;
+            if (!Utils.GetRegConfigDWord(EnvironVariables.strSvserviceParamsRegPath, EnvironVariables.strAppChangeNotificationRegValueName, out nAppChangeNotification))
             {
-                nHostValue = EnvironVariables.nAppChangeNotificationDefaultState;
+                nAppChangeNotification = EnvironVariables.nAppChangeNotificationDefaultState;
             }
 
             // Messages appear only when the send returns true; a failed send prints nothing here.
             if (Utils.SendPayloadToSvservice(payloadJsonStr, "UninstallPackageDirect", enforceNow))
             {
-                if (enforceNow == 1 || nHostValue == 1)
+                if (enforceNow == 1 || nAppChangeNotification == 1)
                 {
                     Logger.LogConsole("Successfully uninstalled application.", true);
                     Logger.Log("Successfully uninstalled [" + new PathHashedSecureString(argPath).ToString() + "] application.");
