@@ -33,8 +33,7 @@ namespace AppVolumes.Direct.PowerShell
 
         protected override void BeginProcessing()
         {
-            PowershellLogger oLogger = new PowershellLogger();
-            Initialize(oLogger);
+            Initialize(new PowershellLogger());
         }
 
         public void Initialize(Logger oLogger)

@@ -16,8 +16,7 @@ namespace AppVolumes.Direct.PowerShell
 
         protected override void BeginProcessing()
         {
-            PowershellLogger oLogger = new PowershellLogger();
-            Initialize(oLogger);
+            Initialize(new PowershellLogger());
         }
 
         public void Initialize(Logger oLogger)

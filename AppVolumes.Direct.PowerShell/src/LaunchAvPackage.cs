@@ -48,7 +48,7 @@ namespace AppVolumes.Direct.PowerShell
         {
             Logger.Log("Inside Run-AppVolumesApp ProcessRecord()");
             
-            string localPath = (string)Path;
+            string localPath = Path;
             string[] paths = null;
             try
             {

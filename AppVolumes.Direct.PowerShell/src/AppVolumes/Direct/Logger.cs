@@ -80,8 +80,7 @@ namespace AppVolumes.Direct
                 int lastPathIndex = FilePath.Trim().LastIndexOf("\\");
                 string strLogDir = FilePath.Trim().Substring(0, lastPathIndex);
 
-                bool bFileExists = System.IO.Directory.Exists(strLogDir);
-                if (!bFileExists)
+                if (!System.IO.Directory.Exists(strLogDir))
                 {
                     System.IO.Directory.CreateDirectory(strLogDir);
                 }
@@ -112,7 +111,7 @@ namespace AppVolumes.Direct
 
         /// <summary>
         /// Accepts only a string or one of the four hashed wrapper types; any other class throws
-        /// ArgumentException, even when logging is off is not the case.
+        /// ArgumentException, unless logging is off.
         /// </summary>
         protected void LogInternal<T>(T input) where T : class
         {
